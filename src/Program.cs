@@ -94,6 +94,7 @@ namespace MukatabatApp
                         }
                     }
 
+                    EnsureDatabaseExists();
                     Application.Run(new Form1());
                 }
                 else
@@ -114,7 +115,7 @@ namespace MukatabatApp
         private static void EnsureDatabaseExists()
         {
             string dbName = "mukatabatAppDB";
-            string masterConn = @"Data Source=.;Initial Catalog=master;Integrated Security=True";
+            string masterConn = SavedConnectionString("master");
 
             using (SqlConnection conn = new SqlConnection(masterConn))
             {
@@ -159,7 +160,7 @@ namespace MukatabatApp
 
         private static void ExecuteSqlScript(string dbName)
         {
-            string cs = $@"Data Source=.;Initial Catalog={dbName};Integrated Security=True";
+            string cs = SavedConnectionString(dbName);
             string script = Properties.Resources.mukat; // ملف SQL مدمج
 
             using (SqlConnection conn = new SqlConnection(cs))
@@ -184,7 +185,7 @@ namespace MukatabatApp
 
         private static void InsertDefaultSettings(string dbName)
         {
-            string cs = $@"Data Source=.;Initial Catalog={dbName};Integrated Security=True";
+            string cs = SavedConnectionString(dbName);
 
             using (SqlConnection conn = new SqlConnection(cs))
             {
@@ -219,7 +220,14 @@ namespace MukatabatApp
         }
 
 
-        private static bool CanConnectToDatabase(string entityConnString)
+        // السيرفر واليوزر والباسورد المحفوظة في الإعدادات، مع قاعدة البيانات المطلوبة
+        private static string SavedConnectionString(string database)
+        {
+            var efBuilder = new System.Data.Entity.Core.EntityClient.EntityConnectionStringBuilder(Properties.Settings.Default.mukatabatAppDBEntities);
+            return new SqlConnectionStringBuilder(efBuilder.ProviderConnectionString) { InitialCatalog = database }.ConnectionString;
+        }
+
+        internal static bool CanConnectToDatabase(string entityConnString)
         {
             try
             {
