@@ -87,7 +87,7 @@ class Session
     {
         this.client = client;
         net = client.GetStream();
-        w = new BinaryWriter(reply, Encoding.Unicode);
+        w = new BinaryWriter(reply);
     }
 
     public void Run()
@@ -102,14 +102,13 @@ class Session
                 else if (type == 0x01) Execute(Encoding.Unicode.GetString(msg, Headers(msg), msg.Length - Headers(msg)), null);
                 else if (type == 0x03) Rpc(msg);
                 else if (type == 0x0E) TransactionRequest(msg);
-                else if (type == 0x06) DoneToken(Done, 0x20, 0, 0);
             }
         }
-        catch (Exception ex) when (!(ex is IOException))
+        catch (IOException) { }
+        catch (Exception ex)
         {
             Console.Error.WriteLine("stand-in: " + ex);
         }
-        catch (IOException) { }
         finally
         {
             tx?.Dispose();
@@ -248,25 +247,15 @@ class Session
         byte type = m[pos++];
         switch (type)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x2A:
+            case 0x26: case 0x2A: // INTN, DATETIME2N (time in 10^-scale seconds, then days since 0001-01-01)
                 int len = m[pos + 1];
                 pos += 2 + len;
                 if (len == 0) return null;
-                if (type == 0x2A) // DATETIME2N: time in 10^-scale seconds, then days since 0001-01-01
-                {
-                    long time = 0;
-                    for (int i = len - 4; i >= 0; i--) time = time << 8 | m[pos - len + i];
-                    var date2 = new DateTime(1, 1, 1).AddDays(m[pos - 3] | m[pos - 2] << 8 | m[pos - 1] << 16);
-                    return date2.AddTicks(time * (long)Math.Pow(10, 7 - m[pos - len - 2])).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                }
-                if (type == 0x6D) return len == 4 ? BitConverter.ToSingle(m, pos - 4) : BitConverter.ToDouble(m, pos - 8);
-                if (type == 0x6F) return ToDateTime(BitConverter.ToInt32(m, pos - 8), BitConverter.ToUInt32(m, pos - 4)).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                return len == 1 ? m[pos - 1] : len == 2 ? BitConverter.ToInt16(m, pos - 2) : len == 4 ? BitConverter.ToInt32(m, pos - 4) : BitConverter.ToInt64(m, pos - 8);
-            case 0x63: // NTEXT
-                pos += 4 + 5;
-                int size = BitConverter.ToInt32(m, pos);
-                pos += 4 + Math.Max(size, 0);
-                return size < 0 ? null : Encoding.Unicode.GetString(m, pos - size, size);
+                if (type == 0x26) return BitConverter.ToInt32(m, pos - 4);
+                long time = 0;
+                for (int i = len - 4; i >= 0; i--) time = time << 8 | m[pos - len + i];
+                var date = new DateTime(1, 1, 1).AddDays(m[pos - 3] | m[pos - 2] << 8 | m[pos - 1] << 16);
+                return date.AddTicks(time * (long)Math.Pow(10, 7 - m[pos - len - 2])).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
             case 0xE7: case 0xA5: // NVARCHAR, VARBINARY
                 bool max = BitConverter.ToUInt16(m, pos) == 0xFFFF;
                 pos += 2 + (type == 0xE7 ? 5 : 0);
@@ -411,13 +400,12 @@ class Session
         for (int i = 0; i < n; i++)
         {
             string decl = reader.GetDataTypeName(i).ToLowerInvariant();
-            kinds[i] = decl.Contains("char") || decl.Contains("text") ? 'S' : decl.Contains("bin") || decl.Contains("blob") ? 'B'
-                : decl.Contains("date") ? 'D' : decl.Contains("bigint") ? 'L' : decl.Contains("int") ? 'I' : decl.Contains("real") || decl.Contains("float") ? 'F' : 'S';
+            kinds[i] = decl.Contains("bin") || decl.Contains("blob") ? 'B' : decl.Contains("date") ? 'D' : decl.Contains("int") ? 'I' : 'S';
             w.Write(0);
             w.Write((ushort)1);
             if (kinds[i] == 'S') { w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(Collation); }
             else if (kinds[i] == 'B') { w.Write((byte)0xA5); w.Write((ushort)0xFFFF); }
-            else w.Write(new byte[] { kinds[i] == 'D' ? (byte)0x6F : kinds[i] == 'F' ? (byte)0x6D : (byte)0x26, kinds[i] == 'I' ? (byte)4 : (byte)8 });
+            else w.Write(kinds[i] == 'D' ? new byte[] { 0x6F, 8 } : new byte[] { 0x26, 4 });
             w.Write(BVarChar(reader.GetName(i)));
         }
         int rows = 0;
@@ -437,8 +425,6 @@ class Session
                 }
                 else if (v is DBNull) w.Write((byte)0);
                 else if (kinds[i] == 'I') { w.Write((byte)4); w.Write(Convert.ToInt32(v)); }
-                else if (kinds[i] == 'L') { w.Write((byte)8); w.Write(Convert.ToInt64(v)); }
-                else if (kinds[i] == 'F') { w.Write((byte)8); w.Write(Convert.ToDouble(v)); }
                 else
                 {
                     var date = DateTime.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
@@ -450,9 +436,6 @@ class Session
         }
         return rows;
     }
-
-    static DateTime ToDateTime(int days, uint ticks300) =>
-        new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(ticks300 * (double)TimeSpan.TicksPerSecond / 300));
 
     // ---- tokens ----
 
