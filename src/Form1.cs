@@ -142,10 +142,12 @@ namespace MukatabatApp
         // ============= CONTRACTS =============
 
         /// <summary>
-        /// Fills the list, newest first, and then picks selectId when it is given.
+        /// Fills the list, newest first, picks selectId when it is given, and shows the picked contract
+        /// once: binding raises SelectedIndexChanged more than once, so it is not listened to meanwhile.
         /// </summary>
         private void LoadContracts(int selectId)
         {
+            lstContracts.SelectedIndexChanged -= LstContracts_SelectedIndexChanged;
             try
             {
                 using (var db = new mukatabatAppDBEntities())
@@ -160,6 +162,8 @@ namespace MukatabatApp
                 Program.LogException("خطأ في تحميل المكاتبات", ex);
                 MessageBox.Show($"فشل تحميل المكاتبات:\n{ex.Message}", "خطأ", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            lstContracts.SelectedIndexChanged += LstContracts_SelectedIndexChanged;
+            LstContracts_SelectedIndexChanged(lstContracts, EventArgs.Empty);
         }
 
         private void LstContracts_SelectedIndexChanged(object sender, EventArgs e)
