@@ -3,11 +3,11 @@
 # ./run.sh test   builds and runs the tests under Xvfb, against a new stand-in database
 set -euo pipefail
 cd "$(dirname "$0")"
-login=sa password=Mukatabat-2026
+login=sa password='Mukatabat;2026'
 dotnet build stubs/SqlServerStandIn -nologo -v q
 dotnet build tests -nologo -v q
 if [ "${1:-}" = test ]; then data=$(mktemp -d); else data=${SQL_DATA:-$HOME/.mukatabat-sql}; fi
-dotnet stubs/SqlServerStandIn/bin/Debug/net10.0/SqlServerStandIn.dll "$data" $login $password &
+dotnet stubs/SqlServerStandIn/bin/Debug/net10.0/SqlServerStandIn.dll "$data" $login "$password" &
 standin=$!
 trap 'kill $standin' EXIT
 for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done

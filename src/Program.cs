@@ -168,7 +168,7 @@ namespace MukatabatApp
                 conn.Open();
 
                 // تقسيم الملف على GO
-                var commands = script.Split(new[] { "GO", "go", "Go" }, StringSplitOptions.RemoveEmptyEntries);
+                var commands = System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 foreach (string cmdText in commands)
                 {
@@ -237,13 +237,11 @@ namespace MukatabatApp
                 var sqlBuilder = new SqlConnectionStringBuilder(efBuilder.ProviderConnectionString);
                 
                 // نحاول الاتصال بـ master لاختبار صحة السيرفر واليوزر والباسورد
-                string testConn = $"Data Source={sqlBuilder.DataSource};" +
-                                   $"Initial Catalog=master;" +
-                                   $"User ID={sqlBuilder.UserID};" +
-                                   $"Password={sqlBuilder.Password};" +
-                                   $"Connect Timeout=8;" +
-                                   $"TrustServerCertificate=True;" +
-                                   $"Persist Security Info=True;";
+                sqlBuilder.InitialCatalog = "master";
+                sqlBuilder.ConnectTimeout = 8;
+                sqlBuilder.TrustServerCertificate = true;
+                sqlBuilder.PersistSecurityInfo = true;
+                string testConn = sqlBuilder.ConnectionString;
 
                 LogInfo($"فحص الاتصال بالسيرفر: {sqlBuilder.DataSource} باستخدام اليوزر: {sqlBuilder.UserID}");
 

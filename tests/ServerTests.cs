@@ -15,7 +15,7 @@ namespace MukatabatApp.Tests
     // The SQL Server stand-in must run on this machine with the login below (.ci/run starts it).
     public class ServerFixture
     {
-        public const string Server = "127.0.0.1", User = "sa", Password = "Mukatabat-2026";
+        public const string Server = "127.0.0.1", User = "sa", Password = "Mukatabat;2026";
 
         public readonly List<string> CreationCaptions;
 
