@@ -82,8 +82,8 @@ namespace MukatabatApp
                     // ✅ فحص قاعدة البيانات أولاً
                     LogInfo("بدء فحص قاعدة البيانات...");
 
-                    string conn1 = Properties.Settings.Default.mukatabatAppDBEntities;
-                    if (string.IsNullOrEmpty(conn1) || !CanConnectToDatabase(conn1))
+                    string entityConnString = Properties.Settings.Default.mukatabatAppDBEntities;
+                    if (string.IsNullOrEmpty(entityConnString) || !CanConnectToDatabase(entityConnString))
                     {
                         LogInfo("فشل الاتصال التلقائي - فتح إعدادات السيرفر");
                         DatabaseSettingsForm dbSettings = new DatabaseSettingsForm();
