@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Management;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.SqlClient;
@@ -168,7 +169,7 @@ namespace MukatabatApp
                 conn.Open();
 
                 // تقسيم الملف على GO
-                var commands = System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var commands = Regex.Split(script, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
                 foreach (string cmdText in commands)
                 {
